@@ -1,0 +1,1 @@
+namespace FenvoVio.Launcher{internal static class ReleaseConnection{public const string WebsiteOrigin="https://game-updates.example";public const int ApiVersion=1;public const string MutexName=@"Local\FenvoVioLauncher";public const string SetupMutex=@"Local\FenvoVioSetup";}}

@@ -30,9 +30,9 @@ namespace Expedition.Client.Core
 
         /// <summary>
         /// A null or empty code or message is replaced by a fixed default, so Code and Message are
-        /// never empty. statusCode is kept exactly as given.
+        /// never empty. statusCode is kept exactly as given, and 0 for a failure found locally.
         /// </summary>
-        public ApiFailure(string code, string message, long statusCode)
+        public ApiFailure(string code, string message, long statusCode = 0)
         {
             Code = string.IsNullOrEmpty(code) ? "REQUEST_FAILED" : code;
             Message = string.IsNullOrEmpty(message) ? "The request could not be completed." : message;

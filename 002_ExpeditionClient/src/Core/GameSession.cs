@@ -532,8 +532,4 @@ namespace Expedition.Client.Core
 
     public enum GameRoute { Bootstrap, Login, Roster, Recruit, Town, Character, Adventure, Inventory, Equipment, Combat, Results, MainMenu, Options, Dungeons, Leaderboard, AbilityBook, Talents, Forge, Shop }
     public enum NativeAudioCategory { Music, Effects }
-    /// <summary>
-    /// No member is 0, so default(NativeWindowMode) is not a named mode.
-    /// </summary>
-    public enum NativeWindowMode { Borderless = 1, Windowed = 2 }
 }

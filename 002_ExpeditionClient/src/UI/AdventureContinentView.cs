@@ -178,7 +178,7 @@ namespace Expedition.Client.UI
             glow.gameObject.SetActive(region != null);
             if (region != null)
             {
-                glow.Render(current, region, internalBorders: true);
+                glow.Render(current, region, glow: true);
             }
         }
 
@@ -738,7 +738,7 @@ namespace Expedition.Client.UI
                     graphic.transform.SetParent(territoryRoot, false);
                     territories[region.zone_key] = graphic;
                 }
-                graphic.Render(value, region, internalBorders: false);
+                graphic.Render(value, region, glow: false);
             }
             // Keys are copied to a list first because removing entries while enumerating the
             // dictionary would throw.

@@ -219,8 +219,8 @@ public sealed class AdventureMapTrailGraphic : UnityEngine.UI.MaskableGraphic
             {
                 // Catmull-Rom control points, with the first and last points repeated at the ends
                 // so that the curve starts and ends on real points.
-                var p0 = Point(trail.points, Mathf.Max(0, segment - 1), area), p1 = Point(trail.points, segment, area);
-                var p2 = Point(trail.points, segment + 1, area), p3 = Point(trail.points, Mathf.Min(count - 1, segment + 2), area);
+                Vector2 p0 = Point(trail.points, Mathf.Max(0, segment - 1), area), p1 = Point(trail.points, segment, area);
+                Vector2 p2 = Point(trail.points, segment + 1, area), p3 = Point(trail.points, Mathf.Min(count - 1, segment + 2), area);
                 // Each segment is split into 36 straight steps. A dot is placed once the summed
                 // step length reaches 14 units, which gives spacing of about 14 units whatever the
                 // segment lengths.

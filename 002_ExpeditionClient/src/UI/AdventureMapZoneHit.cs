@@ -74,7 +74,7 @@ namespace Expedition.Client.UI
         {
             if (map == null || point.x < 0f || point.x > 1f || point.y < 0f || point.y > 1f) return null;
             if (map.spriteMapField != null) return map.spriteMapField.Pick(point);
-            if (map.tilemapField is AdventureTilemap tiles) return tiles.Pick(point);
+            if (map.tilemapField is AdventureTilemapField tiles) return tiles.Pick(point);
             if (map.illustrated_atlas)
             {
                 // Landmark pass: the first region, in list order, whose landmark crop rect and
@@ -176,7 +176,7 @@ namespace Expedition.Client.UI
         public static Rect FocusRect(AdventureMapPresentationData map, string zoneKey)
         {
             if (map?.spriteMapField != null) return map.spriteMapField.FocusBounds(zoneKey);
-            if (map?.tilemapField is AdventureTilemap tilemap) return tilemap.FocusBounds(zoneKey);
+            if (map?.tilemapField is AdventureTilemapField tilemap) return tilemap.FocusBounds(zoneKey);
             Rect art = IllustrationRect(map!, zoneKey);
             AdventureRegionArtwork? region = map?.Region(zoneKey);
             // The safe crop is preferred over the plain focus crop; both are x, y, width, height

@@ -9,7 +9,6 @@
  * rendered.
  */
 using Expedition.Client.Core;
-using Expedition.Client.Services;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -326,7 +325,7 @@ namespace Expedition.Client.UI
             if (!hasCatalog)
             {
                 HideHover();
-                foreach (AdventureZoneNodeView node in nodes) node.Render(null, 0, true);
+                foreach (AdventureZoneNodeView node in nodes) node.Render(null, 0, true, false);
                 if (detail != null) detail.Render(null, 0, true);
                 if (levelContext != null) levelContext.text = UiText.Get("adventure.map.unavailable", "The map is unavailable. Retry to load destinations.");
                 if (timing != null) timing.text = string.Empty;

@@ -17,8 +17,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Tilemaps;
 using UnityEngine.UI;
-using Expedition.Client.Game;
-using Expedition.Client.Presentation;
 using Debug = UnityEngine.Debug;
 
 namespace Expedition.Client.UI

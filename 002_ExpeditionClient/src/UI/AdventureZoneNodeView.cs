@@ -249,7 +249,7 @@ namespace Expedition.Client.UI
             if (zone == null || button == null || !button.interactable) return;
             // Asks an ancestor layout, if any, to bring the node into view before listeners hear
             // of the focus.
-            GetComponentInParent<AdventureMapLayout>()?.Reveal(FocusOrigin);
+            GetComponentInParent<AdventureMapLayout>()?.Reveal(FocusOrigin, caption != null ? caption.rectTransform : null);
             Focused?.Invoke(zone.key);
         }
         public void OnDeselect(BaseEventData data)

@@ -835,13 +835,13 @@ public sealed class CombatStrikeGraphic : MaskableGraphic
                 float u = i / (float)slices;
                 // Sway fades out from the left end (u = 0) to u = 0.72. From there to the right
                 // end the head holds steady, and Frost sways less than the other elements.
-                float fade = Mathf.Max(0f, 1f - u / 0.72f);
-                float wave = Mathf.Sin(p * 13f - u * 8f) * fade * fade * radius *
+                float sway = Mathf.Max(0f, 1f - u / 0.72f);
+                float wave = Mathf.Sin(p * 13f - u * 8f) * sway * sway * radius *
                     (style == Style.Frost ? 0.08f : 0.24f);
                 // x runs from −2.016·radius to 0.784·radius, so most of the trail extends behind
                 // the origin.
                 float x = (u - 0.72f) * radius * 2.8f;
-                float width = radius * 1.4f * (1f + fade * 0.13f * Mathf.Sin(p * 17f + u * 7f));
+                float width = radius * 1.4f * (1f + sway * 0.13f * Mathf.Sin(p * 17f + u * 7f));
                 // U spans columns 1 and 2 of the row along the trail's length, and V covers that
                 // row's full height.
                 mesh.AddVert(new Vector2(x, wave - width), Color.white,

@@ -1452,13 +1452,13 @@ public sealed class ComicCombatFeedback: MonoBehaviour
         // the style's hit sound, but only for matching styles.
         if (withdrawing?.Weapon?.Motion == "shears" &&
             (style == CombatStrikeGraphic.Style.Blade ||
-            style == CombatStrikeGraphic.Style.Physical))
+            style == CombatStrikeGraphic.Style.Blunt))
         {
             PlaySound("shears_snap");
         }
         else if (withdrawing?.Weapon?.Motion == "pole" &&
             (style == CombatStrikeGraphic.Style.Steel ||
-            style == CombatStrikeGraphic.Style.Physical))
+            style == CombatStrikeGraphic.Style.Blunt))
         {
             PlaySound("spear_contact");
         }
@@ -1566,7 +1566,7 @@ public sealed class ComicCombatFeedback: MonoBehaviour
     {
         CombatFeedbackCursor.Cue cue = value.Cue;
         if (Applied(cue.Kind) &&
-            value.Style != CombatStrikeGraphic.Style.Physical)
+            value.Style != CombatStrikeGraphic.Style.Blunt)
         {
             RectTransform aura = Decoration(
                 "SpellEnchantment",

@@ -141,7 +141,7 @@ namespace Expedition.Client.UI
         {
             if (!RewardsAvailable || rewardInputBlocked || rewardComparison == null || !rewardComparison.IsPinned)
                 return false;
-            rewardComparison.CloseInspection(restoreFocus: true);
+            rewardComparison.CloseInspection(notify: true);
             return true;
         }
 
@@ -456,7 +456,7 @@ namespace Expedition.Client.UI
         {
             var wasVisible = rewardComparison != null && rewardComparison.IsVisible;
             SetRewardInputBlocked(true);
-            if (rewardComparison != null) rewardComparison.CloseInspection(restoreFocus: false);
+            if (rewardComparison != null) rewardComparison.CloseInspection(notify: false);
             rewardCards.Clear(); rewardEquipment = null;
             rewardOriginId = rewardOriginIndex = rewardFocusId = rewardFocusIndex = dismissedRewardSelectionId = 0;
             rewardFocusPending = rewardPointerDismissed = false;

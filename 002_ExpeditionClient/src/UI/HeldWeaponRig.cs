@@ -8,6 +8,8 @@
  * only schedule DOTween callbacks that call it, and handPoses keeps the last pose so recovery can
  * start where a swing stopped.
  */
+using DG.Tweening;
+
 namespace Expedition.Client.UI
 {
     /// <summary>Keeps the cut-out weapons shared by class art and equipment identical.</summary>

@@ -246,7 +246,7 @@ namespace Expedition.Client.UI
             Image image = board.GetComponent<Image>();
             image.color = new Color(0.85f, 0.71f, 0.48f, 1f);
             image.raycastTarget = false;
-            FantasyUiTheme.Decorate(image, FantasyFrameRole.Panel);
+            FantasyUiTheme.Decorate(image, FantasyFrameRole.Panel, false);
             heading = Text("Heading", board, 18f);
             message = Text("Instruction", board, 17f);
             next = Control("Continue", Continue);
@@ -272,7 +272,7 @@ namespace Expedition.Client.UI
             button.transform.SetParent(board, false);
             button.targetGraphic = button.GetComponent<Image>();
             button.targetGraphic.color = FantasyUiTheme.Control;
-            FantasyUiTheme.Decorate(button.targetGraphic, FantasyFrameRole.Control);
+            FantasyUiTheme.Decorate(button.targetGraphic, FantasyFrameRole.Control, false);
             TextMeshProUGUI label = Text("Label", button.transform, 16f);
             label.color = new Color(0.98f, 0.88f, 0.65f);
             label.alignment = TextAlignmentOptions.Center;
@@ -353,7 +353,7 @@ namespace Expedition.Client.UI
             // Ignores the target's layout group so the frame, 2 units larger on each side, does
             // not push siblings around.
             focus.GetComponent<LayoutElement>().ignoreLayout = true;
-            focus.GetComponent<FantasyFrameGraphic>().Configure(null, FantasyFrameRole.MapLabel);
+            focus.GetComponent<FantasyFrameGraphic>().Configure(null, FantasyFrameRole.MapLabel, false);
         }
 
         private void ClearFocus()

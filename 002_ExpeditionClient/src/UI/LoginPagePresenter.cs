@@ -51,7 +51,7 @@ namespace Expedition.Client.UI
             page.WebsiteSignInRequested += WebsiteSignIn;
             if (!string.IsNullOrEmpty(flow.StartupError))
             {
-                page.ShowMessage(flow.StartupError, isSuccess: false);
+                page.ShowMessage(flow.StartupError, success: false);
             }
         }
 
@@ -366,7 +366,7 @@ namespace Expedition.Client.UI
                 UiText.Get(
                     "frontdoor.registration_complete",
                     "Account created. Check your email to verify it, then sign in."),
-                isSuccess: true);
+                success: true);
         }
 
         private IEnumerator SubmitRoutine()

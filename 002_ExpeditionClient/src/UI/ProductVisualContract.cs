@@ -9,9 +9,9 @@ using Expedition.Client.Core;
 
 namespace Expedition.Client.UI
 {
-    public enum JourneyGuideStep { Town, Zone, Start, Action, CombatRead, Finish, Equipment, Progression, Complete, Skipped }
-    public enum FantasyFrameRole { Panel, Control, Navigation, Icon, MapLabel }
+    public enum JourneyGuideStep { Profile, Zone, Start, Action, CombatRead, Finish, Equipment, Progression, Complete, Skipped }
+    public enum FantasyFrameRole { Panel, Control, Navigation, Icon, MapLabel, None }
     public enum FantasyButtonVariant { Secondary, Primary, Danger }
 
-    internal enum SpellForm { None, Firebolt, IceLance, ArcaneBlast, CinderLance, Pyroclasm, Shatter, Kindle, FlameWard, FrostWard, DeepChill, ArcaneWard, Hex }
+    internal enum SpellForm { None, Firebolt, IceLance, ArcaneBlast, CinderLance, Pyroclasm, Shatter, Kindle, FlameWard, FrostWard, DeepChill, ArcaneWard, Hex, SingeWire, CinderBurst }
 }

@@ -10,7 +10,12 @@ namespace FenvoVio.GameServer
     /// <summary>An item's fixed data; Store.CreateItem copies it into an Item that can then change.</summary>
     public sealed record ItemTemplate(string Key, string Name, string Slot, string Rarity, string AllowedClass, string PrototypeKey, string Description,
                                       int ItemLevel, double Atk, double Def, int Hp, double Spd, double Crit, double CritDamage,
-                                      double MinDamage, double MaxDamage, double Gearscore, int Value);
+                                      double MinDamage, double MaxDamage, double Gearscore, int Value, ItemSet Set = null);
+
+    public sealed record SetBonus(int Pieces, string Description);
+
+    /// <summary>An equipment set (SetInfoData); an item made from a template with a Set carries it as Item.Set.</summary>
+    public sealed record ItemSet(string Key, string Label, string ClassKey, string Identity, string Specialization, int Tier, int PieceTotal, SetBonus[] Bonuses);
 
     public static class GameContent
     {

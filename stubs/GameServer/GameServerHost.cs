@@ -43,6 +43,9 @@ namespace FenvoVio.GameServer
             InventoryEndpoints.Map,
             ExpeditionEndpoints.Map,
             DungeonEndpoints.Map,
+            ShopEndpoints.Map,
+            LeaderboardEndpoints.Map,
+            AbilityBookEndpoints.Map, ForgeEndpoints.Map,
         };
 
         /// <summary>

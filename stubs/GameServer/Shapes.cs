@@ -39,7 +39,21 @@ namespace FenvoVio.GameServer
             stats = new { max_hp = i.Hp, atk = R(i.Atk), def = R(i.Def), hp = i.Hp, spd = R(i.Spd), crit = R(i.Crit), crit_damage = R(i.CritDamage), defense_mitigation = 0 },
             rolls = Array.Empty<object>(),
             weapon_damage = i.IsWeapon ? Damage(i.MinDamage, i.MaxDamage) : null,
+            set_info = i.Set == null ? null : SetInfo(i.Set, null),
         };
+
+        /// <summary>SetInfoData; with a wearer, the pieces it has equipped and which bonuses are active
+        /// (without one, piece_total is 0 and the client shows no counts).</summary>
+        public static object SetInfo(ItemSet s, Character wearer)
+        {
+            int worn = wearer == null ? 0 : wearer.Equipped.Count(item => item.Set?.Key == s.Key);
+            return new
+            {
+                key = s.Key, label = s.Label, class_key = s.ClassKey, identity = s.Identity, specialization = s.Specialization, tier = s.Tier,
+                equipped_pieces = worn, piece_total = wearer == null ? 0 : s.PieceTotal,
+                bonuses = s.Bonuses.Select(b => new { pieces = b.Pieces, description = b.Description, active = wearer != null && worn >= b.Pieces }).ToArray(),
+            };
+        }
 
         /// <summary>EquipmentData: one field per slot, an empty slot left out.</summary>
         public static object Equipment(Character c) => GameContent.EquipmentSlots

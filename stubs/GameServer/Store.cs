@@ -66,6 +66,8 @@ namespace FenvoVio.GameServer
         public double Gearscore, BaseGearscore;
         public int Value;
         public int UpgradeLevel;
+        /// <summary>The set this item belongs to, or null.</summary>
+        public ItemSet Set;
 
         public int SellValue => Math.Max(1, Value / 2);
         public int RarityRank => Math.Max(0, Array.IndexOf(GameContent.Rarities, Rarity));
@@ -83,6 +85,8 @@ namespace FenvoVio.GameServer
         public int Xp;
         public int Hp;
         public long Gold;
+        /// <summary>Boss tokens and other materials by currency key (e.g. boss_token_t1); gold is Gold.</summary>
+        public readonly Dictionary<string, int> Tokens = new Dictionary<string, int>();
         public DateTime CreatedAt;
         public readonly List<Item> Backpack = new List<Item>();
         /// <summary>Slot name (GameContent.EquipmentSlots) to the item worn there; an empty slot has no entry.</summary>
@@ -267,15 +271,17 @@ namespace FenvoVio.GameServer
         public void DeleteCharacter(Character character) => Characters.Remove(character.Id);
 
         /// <summary>A new item with a fresh id, copied from GameContent.Items[templateKey].</summary>
-        public Item CreateItem(string templateKey)
+        public Item CreateItem(string templateKey) => CreateItem(GameContent.Items[templateKey]);
+
+        /// <summary>A new item with a fresh id, copied from a template (also a module's own).</summary>
+        public Item CreateItem(ItemTemplate t)
         {
-            var t = GameContent.Items[templateKey];
             return new Item
             {
                 Id = ++nextItemId, TemplateKey = t.Key, Name = t.Name, Slot = t.Slot, Rarity = t.Rarity, AllowedClass = t.AllowedClass,
                 PrototypeKey = t.PrototypeKey, Description = t.Description, ItemLevel = t.ItemLevel, Atk = t.Atk, Def = t.Def, Hp = t.Hp,
                 Spd = t.Spd, Crit = t.Crit, CritDamage = t.CritDamage, MinDamage = t.MinDamage, MaxDamage = t.MaxDamage,
-                Gearscore = t.Gearscore, BaseGearscore = t.Gearscore, Value = t.Value,
+                Gearscore = t.Gearscore, BaseGearscore = t.Gearscore, Value = t.Value, Set = t.Set,
             };
         }
     }

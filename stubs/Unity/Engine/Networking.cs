@@ -61,6 +61,8 @@ namespace UnityEngine.Networking
         Result m_Result = Result.InProgress;
         internal volatile bool m_Done;
         internal string m_Error;
+        /// <summary>Raised on the main thread with "METHOD url" as each request is sent; the example start prints it.</summary>
+        internal static event Action<string> Sent;
 
         public UnityWebRequest(string url, string method)
         {
@@ -98,6 +100,7 @@ namespace UnityEngine.Networking
         {
             if (m_Sent) throw new InvalidOperationException("UnityWebRequest has already been sent; it cannot be sent again.");
             m_Sent = true;
+            Sent?.Invoke(m_Method + " " + m_Url);
             var operation = new UnityWebRequestAsyncOperation(this);
             HttpRequestMessage message;
             try

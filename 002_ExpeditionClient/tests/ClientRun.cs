@@ -104,6 +104,7 @@ namespace Expedition.Client.Tests
         public void Dispose()
         {
             UnityWebRequest.Sent -= Record;
+            StandInPlayer.SceneBuilders.Clear();
             server.StopAsync().GetAwaiter().GetResult();
             server.DisposeAsync().AsTask().GetAwaiter().GetResult();
             try { Directory.Delete(prefs, true); } catch (IOException) { }

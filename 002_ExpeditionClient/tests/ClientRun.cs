@@ -11,6 +11,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using Expedition.Client.Core;
 using FenvoVio.GameServer;
 using Microsoft.AspNetCore.Builder;
@@ -34,7 +35,11 @@ namespace Expedition.Client.Tests
 
         public ClientRun(GameServerSettings settings = null)
         {
-            server = GameServerHost.Start(null, settings);
+            // The port is the packaged configuration's; a run in another process holding it is
+            // waited for, so test runs on one machine take turns.
+            for (DateTime deadline = DateTime.UtcNow.AddMinutes(5); server == null; Thread.Sleep(250))
+                try { server = GameServerHost.Start(null, settings); }
+                catch (IOException) when (DateTime.UtcNow < deadline) { }
             Directory.CreateDirectory(prefs);
             StandInPlayer.PersistentDataPath = prefs;
             PlayerPrefs.ResetCache();

@@ -39,7 +39,7 @@ namespace FenvoVio.Launcher
                         // it, the open succeeds and the ReleaseError escapes to the outer handler.
                         // If it does not exist, the expected WaitHandleCannotBeOpenedException is
                         // swallowed.
-                        using (Mutex setup = Mutex.OpenExisting(@"Local\FenvoVioSetup"))
+                        using (Mutex setup = Mutex.OpenExisting(ReleaseConnection.SetupMutex))
                             throw new ReleaseError(
                                 "Please wait for installation to finish.");
                     }
@@ -51,7 +51,7 @@ namespace FenvoVio.Launcher
                 bool active;
                 // With initiallyOwned true, active comes back false when another process already
                 // created the mutex, and then this thread does not own it.
-                using (Mutex singleton = new Mutex(true, @"Local\FenvoVioLauncher", out active))
+                using (Mutex singleton = new Mutex(true, ReleaseConnection.MutexName, out active))
                 {
                     if (!active)
                         throw new ReleaseError(
@@ -64,15 +64,15 @@ namespace FenvoVio.Launcher
                             || (args.Length == 4 && args[0] == "--install-package"))
                         {
                             UpdateEngine installer = new UpdateEngine(
-                                args[1], "https://launcher-updates.example", null);
+                                args[1], ReleaseConnection.WebsiteOrigin, null);
                             UpdateEngine.NoLinks(args[2]);
                             // A missing manifest, or one over 2097152 bytes (2 MiB), returns 1
                             // before anything is read, matching the cap on downloaded manifests.
                             if (!File.Exists(args[2]) || new FileInfo(args[2]).Length > 2097152L)
                                 return 1;
                             ReleaseManifest manifest = ReleaseManifest.Parse(
-                                File.ReadAllBytes(args[2]), "https://launcher-updates.example");
-                            if (manifest.ApiVersion != 1)
+                                File.ReadAllBytes(args[2]), ReleaseConnection.WebsiteOrigin);
+                            if (manifest.ApiVersion != ReleaseConnection.ApiVersion)
                                 return 1;
                             // The check and the optional install run while installer.Lock() is
                             // held, and it is disposed even if either throws.
@@ -85,7 +85,7 @@ namespace FenvoVio.Launcher
                             return 0;
                         }
                         UpdateEngine engine = new UpdateEngine(
-                            Application.StartupPath, "https://launcher-updates.example", null);
+                            Application.StartupPath, ReleaseConnection.WebsiteOrigin, null);
                         if (args.Length == 1 && args[0] == "--check-uninstall")
                         {
                             using (engine.Lock())

@@ -81,10 +81,10 @@ namespace FenvoVio.Launcher {
                 if (hold == null) hold = engine.Lock();
                 status.Text = "Checking for updates…";
                 ReleaseManifest local = await Task.Run(() => engine.Installed());
-                using (var releaseClient = new ReleaseClient("https://releases.example")) {
+                using (var releaseClient = new ReleaseClient(ReleaseConnection.WebsiteOrigin)) {
                     ReleaseManifest latest = await releaseClient.Manifest(cancellation.Token);
                     // Only manifest API version 1 is understood; any other value stops the update.
-                    if (latest.ApiVersion != 1) throw new ReleaseError("Please download the current installer from the official website.");
+                    if (latest.ApiVersion != ReleaseConnection.ApiVersion) throw new ReleaseError("Please download the current installer from the official website.");
                     // An installed version newer than the published one is never downgraded.
                     if (local != null && ReleaseManifest.CompareVersion(local.Version, latest.Version) > 0) throw new ReleaseError("Updates are temporarily unavailable for this installation. Please try again later.");
                     // Equal versions skip the download and go to the payload comparison instead.

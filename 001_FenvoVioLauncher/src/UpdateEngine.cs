@@ -98,9 +98,10 @@ internal sealed class UpdateEngine{
  string Under(string relative){string path=Path.GetFullPath(Path.Combine(Root,relative.Replace('/',Path.DirectorySeparatorChar)));if(!path.StartsWith(Root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new ReleaseError("The installation folder could not be used safely. Please repair it with the official installer.");NoLinks(path);return NativePath(path);}
  /// <summary>
  /// "C:\Games" becomes "\\?\C:\Games". Paths that already carry the prefix must name a drive
- /// letter, and other paths starting with two backslashes, such as shares, are refused.
+ /// letter, and other paths starting with two backslashes, such as shares, are refused. Where the
+ /// directory separator is not '\', as under Mono on Linux, the full path is returned unchanged.
  /// </summary>
- internal static string NativePath(string path){string value=Path.GetFullPath(path);if(value.StartsWith(@"\\?\",StringComparison.Ordinal)){if(value.Length<7||!char.IsLetter(value[4])||value[5]!=':'||value[6]!='\\')throw new ReleaseError("Install the game in a local folder on this computer.");return value;}if(value.StartsWith(@"\\",StringComparison.Ordinal))throw new ReleaseError("Install the game in a local folder on this computer.");return @"\\?\"+value;}
+ internal static string NativePath(string path){string value=Path.GetFullPath(path);if(Path.DirectorySeparatorChar!='\\')return value;if(value.StartsWith(@"\\?\",StringComparison.Ordinal)){if(value.Length<7||!char.IsLetter(value[4])||value[5]!=':'||value[6]!='\\')throw new ReleaseError("Install the game in a local folder on this computer.");return value;}if(value.StartsWith(@"\\",StringComparison.Ordinal))throw new ReleaseError("Install the game in a local folder on this computer.");return @"\\?\"+value;}
  /// <summary>
  /// Checks each existing component, from the path up to the drive root, for the reparse-point
  /// attribute, and skips components not yet created.

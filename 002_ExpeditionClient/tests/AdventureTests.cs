@@ -42,8 +42,7 @@ namespace Expedition.Client.Tests
         // button's graphic and caption, panels around some parts.
         private static void Build(MonoBehaviour presenter)
         {
-            GameShellView shell = presenter.transform.parent.GetComponentInChildren<GameShellView>(true);
-            foreach (string section in new[] { "location", "heroIdentity", "healthBlock", "experienceBlock", "rightGroup" }) Ensure<LayoutElement>(Pages.Get<RectTransform>(shell, section));
+            Pages.ShellHeader(presenter);
             foreach (Button button in presenter.gameObject.scene.GetRootGameObjects().SelectMany(root => root.GetComponentsInChildren<Button>(true)))
             {
                 if (button.targetGraphic == null) button.targetGraphic = Part<Image>(button, "Graphic");
@@ -83,16 +82,9 @@ namespace Expedition.Client.Tests
             Pages.Register<CombatPagePresenter>(GameRoute.Combat, BuildCombat, typeof(GameShellPresenter));
             Pages.Register<ResultsPagePresenter>(GameRoute.Results, Build, typeof(GameShellPresenter));
             run.Boot(token);
-            SelectInRoster(run);
+            run.SelectFirstCharacter();
             run.Until(() => run.At(GameRoute.Town));
             return id;
-        }
-
-        private static void SelectInRoster(ClientRun run)
-        {
-            RosterPageView roster = Pages.Find<RosterPageView>();
-            run.Until(() => roster.Cards.Count == 1);
-            Pages.Click(roster.Cards[0].Button);
         }
 
         private static AdventurePageView OpenMap(ClientRun run)
@@ -286,7 +278,7 @@ namespace Expedition.Client.Tests
             // The game stops before it reads the answer, which the server has already applied.
             Assert.True(SpinWait.SpinUntil(() => { lock (run.Store.Sync) return Record(run, id).Active.Revision == 2; }, 5000));
             run.Boot();
-            SelectInRoster(run);
+            run.SelectFirstCharacter();
             run.Until(() => run.At(GameRoute.Combat) && run.Session.ActiveExpedition != null);
             Assert.Equal(2, run.Requests.Count(request => request.EndsWith("/expedition/actions")));
             Assert.Equal(2, run.Session.ActiveExpedition.revision);

@@ -19,20 +19,8 @@ using Xunit;
 
 namespace Expedition.Client.Tests
 {
-    public sealed class CharacterTests : IDisposable
+    public sealed class CharacterTests
     {
-        private readonly List<string> exceptions = new List<string>();
-
-        public CharacterTests() { UnityEngine.Debug.Logged += Record; }
-
-        public void Dispose()
-        {
-            UnityEngine.Debug.Logged -= Record;
-            Assert.Empty(exceptions);
-        }
-
-        private void Record(string kind, string text) { if (kind == "Exception") exceptions.Add(text); }
-
         private static CharacterPageView Open(ClientRun run, GameRoute route, string name, Action<Character> prepare = null)
         {
             Pages.Register<RosterPagePresenter>(GameRoute.Roster);
@@ -43,9 +31,7 @@ namespace Expedition.Client.Tests
             int id = ClientRun.CreateCharacter(token, "Aria");
             if (prepare != null) lock (run.Store.Sync) prepare(run.Store.Characters[id]);
             run.Boot(token);
-            RosterPageView roster = Pages.Find<RosterPageView>();
-            run.Until(() => roster.Cards.Count == 1);
-            Pages.Click(roster.Cards[0].Button);
+            run.SelectFirstCharacter();
             run.Until(() => run.At(GameRoute.Town));
             run.Flow.Navigate(route);
             CharacterPageView page = null;
@@ -64,9 +50,7 @@ namespace Expedition.Client.Tests
             var slot = Pages.Get<ItemCardView>(page, "inventorySlotPrefab");
             Assign(page, "equipmentSlots", ItemPresentation.EquipmentSlots.Select(name => UnityEngine.Object.Instantiate(slot, page.transform)).ToArray());
             page.Inspector.gameObject.AddComponent<VerticalLayoutGroup>();
-            GameShellView shell = Pages.Get<GameShellView>(presenter, "shell");
-            foreach (string field in new[] { "location", "heroIdentity", "healthBlock", "experienceBlock", "rightGroup" })
-                Pages.Get<RectTransform>(shell, field).gameObject.AddComponent<LayoutElement>();
+            Pages.ShellHeader(presenter);
             ForgePanelView forge = page.Forge;
             Group(Pages.Get<RectTransform>(forge, "detailPanel"), "Footer", new[] { "outcome", "hint", "attemptButton", "retryButton" }.Select(field => Pages.Get<Component>(forge, field)).ToArray())
                 .gameObject.AddComponent<VerticalLayoutGroup>();

@@ -13,6 +13,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using Expedition.Client.Core;
+using Expedition.Client.UI;
 using FenvoVio.GameServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -32,6 +33,8 @@ namespace Expedition.Client.Tests
         private readonly string prefs = Path.Combine(Path.GetTempPath(), "fenvovio-tests-" + Guid.NewGuid().ToString("N"));
         public readonly List<string> Requests = new List<string>();
         public readonly List<string> Rejections = new List<string>();
+        /// <summary>Exceptions the client logged; a run that logged one fails when it ends.</summary>
+        private readonly List<string> exceptions = new List<string>();
 
         public ClientRun(GameServerSettings settings = null)
         {
@@ -46,6 +49,7 @@ namespace Expedition.Client.Tests
             StandInPlayer.BuildScenes = Enum.GetNames(typeof(GameRoute));
             StandInPlayer.ClockRate = 4;
             UnityWebRequest.Sent += Record;
+            UnityEngine.Debug.Logged += RecordException;
         }
 
         public Store Store => server.Services.GetRequiredService<Store>();
@@ -72,6 +76,17 @@ namespace Expedition.Client.Tests
         public void Frames(int count) { for (int i = 0; i < count; i++) StandInPlayer.RunFrame(); }
 
         public bool At(GameRoute route) => Flow.CurrentRoute == route && Flow.IsPageReady;
+
+        /// <summary>
+        /// Clicks the first card of the roster as it loads after a boot on a stored session; the
+        /// selection's restore then opens Town, or the activity that still runs.
+        /// </summary>
+        public void SelectFirstCharacter()
+        {
+            RosterPageView roster = Pages.Find<RosterPageView>();
+            Until(() => roster.Cards.Count > 0);
+            Pages.Click(roster.Cards[0].Button);
+        }
 
         /// <summary>Runs a client request to its end and returns what it reported.</summary>
         public ApiResult<T> Send<T>(Func<Action<ApiResult<T>>, IEnumerator> request) where T : class
@@ -105,14 +120,17 @@ namespace Expedition.Client.Tests
             Call("POST", "/characters", new { name, class_key = classKey }, token).GetProperty("character").GetProperty("id").GetInt32();
 
         private void Record(string request) => Requests.Add(request);
+        private void RecordException(string kind, string text) { if (kind == "Exception") exceptions.Add(text); }
 
         public void Dispose()
         {
             UnityWebRequest.Sent -= Record;
+            UnityEngine.Debug.Logged -= RecordException;
             StandInPlayer.SceneBuilders.Clear();
             server.StopAsync().GetAwaiter().GetResult();
             server.DisposeAsync().AsTask().GetAwaiter().GetResult();
             try { Directory.Delete(prefs, true); } catch (IOException) { }
+            Assert.Empty(exceptions);
         }
     }
 }

@@ -19,25 +19,14 @@ using Xunit;
 
 namespace Expedition.Client.Tests
 {
-    public sealed class DungeonTests : IDisposable
+    public sealed class DungeonTests
     {
-        // Every test also fails on an exception the client logged while it ran.
-        private readonly List<string> exceptions = new List<string>();
-
-        public DungeonTests() { Debug.Logged += Record; }
-
-        public void Dispose() { Debug.Logged -= Record; Assert.Empty(exceptions); }
-
-        private void Record(string kind, string text) { if (kind == "Exception") exceptions.Add(text); }
-
         // The scene's hand-made parts the views look up by component or name: layout on the shell's
         // header sections, formation zones holding a Heading and their content, the encounter row,
         // the results image, the ability row; without a world stage, the actor cards' rows.
         private static void BuildScene(ForayPagePresenter presenter, bool worldStage)
         {
-            var shell = Pages.Get<GameShellView>(presenter, "shell");
-            foreach (string name in new[] { "location", "heroIdentity", "healthBlock", "experienceBlock", "rightGroup" })
-                Pages.Get<RectTransform>(shell, name).gameObject.AddComponent<LayoutElement>();
+            Pages.ShellHeader(presenter);
             var page = Pages.Get<ForayPageView>(presenter, "page");
             Pages.Get<RectTransform>(page, "encounterProgress").gameObject.AddComponent<LayoutElement>();
             Pages.Get<GameObject>(page, "resultsPanel").AddComponent<Image>();
@@ -85,9 +74,7 @@ namespace Expedition.Client.Tests
             Pages.Register<TownPagePresenter>(GameRoute.Town);
             Pages.Register<ForayPagePresenter>(GameRoute.Dungeons, presenter => BuildScene(presenter, worldStage), typeof(GameShellPresenter));
             run.Boot(token);
-            RosterPageView roster = Pages.Find<RosterPageView>();
-            run.Until(() => roster.Cards.Count == 1);
-            Pages.Click(roster.Cards[0].Button);
+            run.SelectFirstCharacter();
             run.Until(() => run.At(GameRoute.Town) || run.At(GameRoute.Dungeons));
             run.Flow.Navigate(GameRoute.Dungeons);
             run.Until(() => run.At(GameRoute.Dungeons));

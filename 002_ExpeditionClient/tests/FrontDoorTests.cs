@@ -299,9 +299,7 @@ namespace Expedition.Client.Tests
             Assert.Equal(0, run.Session.SelectedCharacterId);
             Assert.True(run.Session.IsAuthenticated);
 
-            RosterPageView roster = Pages.Find<RosterPageView>();
-            run.Until(() => roster.Cards.Count == 1);
-            Pages.Click(roster.Cards[0].Button);
+            run.SelectFirstCharacter();
             run.Until(() => run.At(GameRoute.Town));
             Pages.Click(Pages.Find<GameShellView>().LogoutButton);
             run.Until(() => run.At(GameRoute.Login));
@@ -510,9 +508,7 @@ namespace Expedition.Client.Tests
             RegisterFrontDoor();
             foreach (GameRoute route in ShellRoutes) Pages.Register<GameShellPresenter>(route, ShapeShell);
             run.Boot(token);
-            RosterPageView roster = Pages.Find<RosterPageView>();
-            run.Until(() => roster.Cards.Count > 0);
-            Pages.Click(roster.Cards[0].Button);
+            run.SelectFirstCharacter();
             run.Until(() => run.At(GameRoute.Town));
             return Pages.Find<GameShellView>();
         }

@@ -29,26 +29,16 @@ namespace Expedition.Client.Tests
             Pages.Register<ShopPagePresenter>(GameRoute.Shop, BuildShop, typeof(GameShellPresenter));
             Pages.Register<LeaderboardPagePresenter>(GameRoute.Leaderboard, BuildLeaderboard, typeof(GameShellPresenter));
             run.Boot(token);
-            RosterPageView roster = Pages.Find<RosterPageView>();
-            run.Until(() => roster.Cards.Count > 0);
-            Pages.Click(roster.Cards[0].Button);
+            run.SelectFirstCharacter();
             run.Until(() => run.At(GameRoute.Town));
             run.Flow.Navigate(route);
             run.Until(() => run.At(route));
         }
 
-        /// <summary>The shell's header sections carry the layout elements its scene gives them.</summary>
-        private static void BuildHeader(MonoBehaviour presenter)
-        {
-            GameShellView shell = Pages.Get<GameShellView>(presenter, "shell");
-            foreach (string section in new[] { "location", "heroIdentity", "healthBlock", "experienceBlock", "rightGroup" })
-                Pages.Get<RectTransform>(shell, section).gameObject.AddComponent<LayoutElement>();
-        }
-
         /// <summary>The shop's button prefab carries its label, as the scene's does.</summary>
         private static void BuildShop(ShopPagePresenter presenter)
         {
-            BuildHeader(presenter);
+            Pages.ShellHeader(presenter);
             Button prefab = Pages.Get<Button>(Pages.Get<ShopPageView>(presenter, "page"), "buttonPrefab");
             new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI)).transform.SetParent(prefab.transform, false);
         }
@@ -56,7 +46,7 @@ namespace Expedition.Client.Tests
         /// <summary>The inspector holds one equipment card per slot, as the scene lays them out.</summary>
         private static void BuildLeaderboard(LeaderboardPagePresenter presenter)
         {
-            BuildHeader(presenter);
+            Pages.ShellHeader(presenter);
             LeaderboardPageView page = Pages.Get<LeaderboardPageView>(presenter, "page");
             typeof(LeaderboardPageView).GetField("equipmentSlots", BindingFlags.Instance | BindingFlags.NonPublic)
                 .SetValue(page, ItemPresentation.EquipmentSlots.Select(slot => Pages.Build<ItemCardView>(page.transform, slot)).ToArray());

@@ -4,6 +4,7 @@
  * PrepareInstalledContent, and otherwise Resources loads it.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -18,9 +19,8 @@ namespace Expedition.Client.Core
         public static T Load<T>(string path) where T : UnityEngine.Object
         {
             if (string.IsNullOrEmpty(path)) return null;
-            foreach (var entry in Entries.Values)
+            foreach (var item in Held(path))
             {
-                if ((entry.path != path && entry.key != path) || !loaded.TryGetValue(entry.key, out var item)) continue;
                 if (item.Asset is T asset && asset != null) return asset;
                 var sprite = item.Sprites?.OfType<T>().FirstOrDefault();
                 if (sprite != null) return sprite;
@@ -36,13 +36,20 @@ namespace Expedition.Client.Core
         /// </summary>
         public static T[] LoadAll<T>(string path) where T : UnityEngine.Object
         {
-            foreach (var entry in Entries.Values)
-                if ((entry.path == path || entry.key == path) && loaded.TryGetValue(entry.key, out var item) && item.Sprites != null)
-                {
-                    var sheet = item.Sprites.OfType<T>().ToArray();
-                    if (sheet.Length > 0) return sheet;
-                }
+            foreach (var item in Held(path))
+            {
+                var sheet = item.Sprites?.OfType<T>().ToArray();
+                if (sheet != null && sheet.Length > 0) return sheet;
+            }
             return Resources.LoadAll<T>(path) ?? Array.Empty<T>();
+        }
+
+        /// <summary>The loaded handles of the manifest entries whose path or key is this path.</summary>
+        static IEnumerable<Loaded> Held(string path)
+        {
+            foreach (var entry in Entries.Values)
+                if ((entry.path == path || entry.key == path) && loaded.TryGetValue(entry.key, out var item))
+                    yield return item;
         }
     }
 }

@@ -56,8 +56,11 @@ namespace Expedition.Client.Tests
         public SceneFlowController Flow => SceneFlowController.Instance;
         public GameSession Session => GameSession.Instance;
 
-        /// <summary>Boots the player and runs frames until the first page is ready.</summary>
-        public void Boot(string token = null)
+        /// <summary>
+        /// Boots the player, on Bootstrap as a build does or on another route's scene as Play in
+        /// the editor can, and runs frames until the first page is ready.
+        /// </summary>
+        public void Boot(string token = null, GameRoute scene = GameRoute.Bootstrap)
         {
             if (token != null)
             {
@@ -65,7 +68,7 @@ namespace Expedition.Client.Tests
                 PlayerPrefs.SetString(GameSession.TokenPreferenceKey, token);
                 PlayerPrefs.Save();
             }
-            StandInPlayer.Boot(GameRouteCatalog.SceneName(GameRoute.Bootstrap), typeof(GameSession).Assembly);
+            StandInPlayer.Boot(GameRouteCatalog.SceneName(scene), typeof(GameSession).Assembly);
             Flow.RouteRejected += Rejections.Add;
             Until(() => Flow.CurrentRoute != GameRoute.Bootstrap && Flow.IsPageReady);
         }

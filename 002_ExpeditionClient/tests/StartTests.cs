@@ -50,6 +50,17 @@ namespace Expedition.Client.Tests
         }
 
         [Fact]
+        public void AStartInAnotherScenePassesThroughBootstrapOnceAndStillRestoresTheSession()
+        {
+            using var run = new ClientRun();
+            run.Boot(ClientRun.SignIn("pathfinder"), GameRoute.Town);
+            run.Until(() => run.At(GameRoute.Roster));
+            run.Frames(30);
+            Assert.True(run.At(GameRoute.Roster));
+            Assert.Equal(new[] { "/version", "/auth/me", "/characters" }.Select(path => "GET " + ClientRun.Api + path), run.Requests);
+        }
+
+        [Fact]
         public void ARevokedSessionOpensLoginWithTheServersMessage()
         {
             using var run = new ClientRun();

@@ -1277,14 +1277,15 @@ namespace Expedition.Client.Core
                 }
 
                 // A queued route runs next through Navigate, so guards and resolution apply to it
-                // again. Without one, a route still left on Bootstrap moves on to MainMenu.
+                // again. Without one, a route still left on Bootstrap after loading another page
+                // moves on to MainMenu.
                 if (queuedRoute.HasValue)
                 {
                     GameRoute pending = queuedRoute.Value;
                     queuedRoute = null;
                     Navigate(pending);
                 }
-                else if (currentRoute == GameRoute.Bootstrap)
+                else if (currentRoute == GameRoute.Bootstrap && targetRoute != GameRoute.Bootstrap)
                 {
                     Navigate(GameRoute.MainMenu);
                 }

@@ -204,29 +204,38 @@ public sealed class AbilityBookEntryView :
             // Fits the icon into the height left above the two text bands. For example, a height
             // of 60 gives 16, which is clamped up to 24, and a height of 80 gives 36.
             float iconSize = Mathf.Clamp(height - 44f, 24f, 42f);
-            icon.rectTransform.anchorMin = icon.rectTransform.anchorMax =
-                new Vector2(0.5f, 1f);
-            icon.rectTransform.sizeDelta = new Vector2(iconSize, iconSize);
-            icon.rectTransform.anchoredPosition =
-                new Vector2(0f, -3f - iconSize * 0.5f);
+            if (icon != null)
+            {
+                icon.rectTransform.anchorMin = icon.rectTransform.anchorMax =
+                    new Vector2(0.5f, 1f);
+                icon.rectTransform.sizeDelta = new Vector2(iconSize, iconSize);
+                icon.rectTransform.anchoredPosition =
+                    new Vector2(0f, -3f - iconSize * 0.5f);
+            }
             // The title and the state text are stacked along the bottom edge: the title fills 22
             // to 45 units above it and the state text fills 0 to 22.
-            title.rectTransform.anchorMin = Vector2.zero;
-            title.rectTransform.anchorMax = new Vector2(1f, 0f);
-            title.rectTransform.offsetMin = new Vector2(3f, 22f);
-            title.rectTransform.offsetMax = new Vector2(-3f, 45f);
-            title.alignment = TextAlignmentOptions.Center;
-            title.fontSize = title.fontSizeMax = 16f;
-            title.fontSizeMin = 11f;
-            title.enableAutoSizing = true;
-            typeAndState.rectTransform.anchorMin = Vector2.zero;
-            typeAndState.rectTransform.anchorMax = new Vector2(1f, 0f);
-            typeAndState.rectTransform.offsetMin = new Vector2(3f, 0f);
-            typeAndState.rectTransform.offsetMax = new Vector2(-3f, 22f);
-            typeAndState.alignment = TextAlignmentOptions.Center;
-            typeAndState.fontSize = typeAndState.fontSizeMax = 12f;
-            typeAndState.fontSizeMin = 10f;
-            typeAndState.enableAutoSizing = true;
+            if (title != null)
+            {
+                title.rectTransform.anchorMin = Vector2.zero;
+                title.rectTransform.anchorMax = new Vector2(1f, 0f);
+                title.rectTransform.offsetMin = new Vector2(3f, 22f);
+                title.rectTransform.offsetMax = new Vector2(-3f, 45f);
+                title.alignment = TextAlignmentOptions.Center;
+                title.fontSize = title.fontSizeMax = 16f;
+                title.fontSizeMin = 11f;
+                title.enableAutoSizing = true;
+            }
+            if (typeAndState != null)
+            {
+                typeAndState.rectTransform.anchorMin = Vector2.zero;
+                typeAndState.rectTransform.anchorMax = new Vector2(1f, 0f);
+                typeAndState.rectTransform.offsetMin = new Vector2(3f, 0f);
+                typeAndState.rectTransform.offsetMax = new Vector2(-3f, 22f);
+                typeAndState.alignment = TextAlignmentOptions.Center;
+                typeAndState.fontSize = typeAndState.fontSizeMax = 12f;
+                typeAndState.fontSizeMin = 10f;
+                typeAndState.enableAutoSizing = true;
+            }
             return;
         }
         // For example, a height of 64 gives a 44-unit icon centred 34 units from the left, with

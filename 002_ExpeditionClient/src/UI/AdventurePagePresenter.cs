@@ -169,9 +169,9 @@ namespace Expedition.Client.UI
                     "/characters/" + session!.SelectedCharacterId + "/adventure-map",
                     scope, result => response = result);
                 if (!scope.IsCurrent) yield break;
-                // Any failure or empty body leaves zones null, so the page renders with no map
-                // rather than the previous one.
-                zones = response?.Succeeded == true && response.Value != null ? response.Value.map : null;
+                // A failure or empty body keeps the previously cached map, so the page keeps
+                // rendering it until a later reload succeeds.
+                if (response?.Succeeded == true && response.Value != null) zones = response.Value.map;
             }
             finally { metadataInFlight = false; }
             // Runs after the flag is cleared, because Refresh skips rendering while metadata is

@@ -55,7 +55,7 @@ namespace Expedition.Client.UI
         /// Sums the runtime size of each distinct texture behind all kit and detail sprites, so a
         /// shared atlas is counted once; it is 0 before the first Render.
         /// </summary>
-        public long TextureMemoryBytes{get{if(kits==null)return 0;return kits.SelectMany(k=>k.terrain.Concat(k.edges).Concat(k.roads).Concat(k.clearings??Array.Empty<Tile>()).Concat(k.blends??Array.Empty<Tile>()).Concat(k.decorations).Select(t=>t.sprite).Concat(k.landmarks)).Concat(details==null?Array.Empty<UnityEngine.Sprite>():details.sea.Concat(details.shores.Select(t=>t.sprite)).Concat(details.bridges.SelectMany(b=>b.tiles).Select(t=>t.sprite))).Select(s=>s.texture).Distinct().Sum(t=>UnityEngine.Profiling.Profiler.GetRuntimeMemorySizeLong(t));}}
+        public long TextureMemoryBytes{get{if(kits==null)return 0;return kits.SelectMany(k=>k.terrain.Concat(k.edges).Concat(k.roads).Concat(k.clearings??Array.Empty<Tile>()).Concat(k.blends??Array.Empty<Tile>()).Concat(k.decorations).Select(t=>t.sprite).Concat(k.landmarks)).Concat(details==null?Array.Empty<UnityEngine.Sprite>():details.sea.Concat(details.shores.Select(t=>t.sprite)).Concat(details.bridges.SelectMany(b=>b.tiles).Select(t=>t.sprite))).Where(s=>s!=null).Select(s=>s.texture).Distinct().Sum(t=>UnityEngine.Profiling.Profiler.GetRuntimeMemorySizeLong(t));}}
         /// <summary>
         /// catalog must not be null here, because its daily_boss is read directly; the token
         /// changes when the catalog signature, the boss key or the tilemap changes.

@@ -101,7 +101,8 @@ namespace Expedition.Client.UI
                 }
                 // Reuses an existing AdventureMapZoneHit on the child so repeated Place calls
                 // rebind rather than stack components.
-                var boundary = regionHit.GetComponent<AdventureMapZoneHit>() ?? regionHit.gameObject.AddComponent<AdventureMapZoneHit>();
+                var boundary = regionHit.GetComponent<AdventureMapZoneHit>();
+                if (boundary == null) boundary = regionHit.gameObject.AddComponent<AdventureMapZoneHit>();
                 boundary.Bind(map, destination.key, (RectTransform)transform.parent);
                 FitHitRegion();
             }

@@ -247,10 +247,10 @@ namespace Expedition.Client.UI
                     var card = bossStrategy.transform.parent.gameObject;
                     // The trigger and button are reused when already present, so repeated renders
                     // add nothing new. The tooltip always shows the full strategy.
-                    var trigger = card.GetComponent<HoverTooltipTrigger>() ?? card.AddComponent<HoverTooltipTrigger>();
+                    var trigger = card.TryGetComponent<HoverTooltipTrigger>(out var existingTrigger) ? existingTrigger : card.AddComponent<HoverTooltipTrigger>();
                     trigger.SetView(tooltip);
                     trigger.SetText(fullBossStrategy);
-                    var button = card.GetComponent<Button>() ?? card.AddComponent<Button>();
+                    var button = card.TryGetComponent<Button>(out var existingButton) ? existingButton : card.AddComponent<Button>();
                     // The button makes the card selectable for focus without any visual
                     // transition. raycastTarget lets pointer hover reach the text.
                     button.transition = Selectable.Transition.None;
@@ -368,7 +368,7 @@ namespace Expedition.Client.UI
             }
             var height = commandLayout.padding.vertical + stack + (commandLayout.Vertical ? Mathf.Max(0, count - 1) * commandLayout.spacing : 0f);
             // A LayoutElement is added the first time if the dock has none.
-            var element = commandLayout.GetComponent<LayoutElement>() ?? commandLayout.gameObject.AddComponent<LayoutElement>();
+            var element = commandLayout.TryGetComponent<LayoutElement>(out var existingElement) ? existingElement : commandLayout.gameObject.AddComponent<LayoutElement>();
             // Changes under half a pixel are ignored, so running every frame does not trigger a
             // layout rebuild every frame.
             if (Mathf.Abs(element.preferredHeight - height) < .5f && Mathf.Abs(element.minHeight - height) < .5f) return;

@@ -81,6 +81,12 @@ namespace UnityEngine
             return default(T);
         }
 
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+
         internal Component GetComponent(Type type)
         {
             foreach (Component c in m_Components)

@@ -241,6 +241,13 @@ public sealed class CombatStrikeGraphic : MaskableGraphic
                 DrawSpell(mesh, radius);
             else
                 DrawMelee(mesh, radius);
+            UIVertex vertex = default;
+            for (int i = 0; i < mesh.currentVertCount; i++)
+            {
+                mesh.PopulateUIVertex(ref vertex, i);
+                vertex.color = (Color)vertex.color * color;
+                mesh.SetUIVertex(vertex, i);
+            }
             return;
         }
 

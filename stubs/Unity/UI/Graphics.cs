@@ -27,6 +27,10 @@ namespace UnityEngine.UI
             vertices.Add(v);
         }
 
+        public void PopulateUIVertex(ref UIVertex vertex, int i) { vertex = vertices[i]; }
+
+        public void SetUIVertex(UIVertex vertex, int i) { vertices[i] = vertex; }
+
         public void AddTriangle(int idx0, int idx1, int idx2)
         {
             indices.Add(idx0);

@@ -39,8 +39,8 @@ namespace Expedition.Client.UI
             // without a medallion.
             if (owner == null || !owner.isActiveAndEnabled || !Application.isPlaying
                 || string.IsNullOrEmpty(identity) || medallion == null) return;
-            FantasyResultFeedback feedback = owner.GetComponent<FantasyResultFeedback>()
-                ?? owner.gameObject.AddComponent<FantasyResultFeedback>();
+            FantasyResultFeedback feedback = owner.GetComponent<FantasyResultFeedback>();
+            if (feedback == null) feedback = owner.gameObject.AddComponent<FantasyResultFeedback>();
             feedback.Present(identity, victory, medallion, reward);
         }
 

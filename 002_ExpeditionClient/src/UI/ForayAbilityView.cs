@@ -130,7 +130,8 @@ namespace Expedition.Client.UI
         {
             if (detailTooltip == null)
             {
-                detailTooltip = GetComponent<HoverTooltipTrigger>() ?? gameObject.AddComponent<HoverTooltipTrigger>();
+                detailTooltip = GetComponent<HoverTooltipTrigger>();
+                if (detailTooltip == null) { detailTooltip = gameObject.AddComponent<HoverTooltipTrigger>(); }
             }
             // E.g. an ability with cooldown_remaining 2 yields three lines: label, description and
             // a ready-in line for 2 turns.

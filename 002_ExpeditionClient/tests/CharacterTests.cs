@@ -98,6 +98,7 @@ namespace Expedition.Client.Tests
             Pages.Click(page.Inspector.EquipButton);
             run.Until(() => page.EquipmentCards[0].Item != null);
             Assert.Equal("Iron Longsword", page.EquipmentCards[0].Item.name);
+            Assert.True(Pages.Get<GameObject>(page.EquipmentCards[0], "equippedBadge").activeSelf);
             Assert.Equal(4, page.InventoryCards.Count);
             lock (run.Store.Sync) Assert.Equal("Iron Longsword", run.Store.Characters.Values.Single().Equipment["weapon"].Name);
         }

@@ -215,7 +215,7 @@ namespace Expedition.Client.UI
             }
             if (rarity != null) PlaceHorizontalText(rarity, middle + 16f, 8f, top, rarityHeight);
             if (metadata != null) { metadata.gameObject.SetActive(item != null); PlaceHorizontalText(metadata, middle + 16f, 8f, top + rarityHeight + 4f, metadataHeight); }
-            if (equippedBadge != null) equippedBadge.SetActive(false);
+            if (equippedBadge != null) equippedBadge.SetActive(item != null && item.equipped);
         }
         /// <summary>
         /// Anchors the label to the top edge, stretched horizontally with the given margins, and

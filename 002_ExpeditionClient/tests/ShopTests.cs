@@ -164,6 +164,14 @@ namespace Expedition.Client.Tests
             run.Until(() => page.CurrentMode == "gearscore" && page.Rows.Count == 3 && page.Rows[0].CharacterId == bram);
             Assert.Contains("GET " + ClientRun.Api + "/leaderboards?mode=gearscore", run.Requests);
             Assert.Equal(aria, page.Rows[1].CharacterId);
+
+            // A row inspected before the other mode's rankings arrive takes the request scope; the
+            // list then offers a retry rather than keeping the old mode's rows.
+            Pages.Click(page.LevelButton);
+            Pages.Click(page.Rows[0].Button);
+            run.Until(() => page.InspectorTitle == "Bram" && page.Rows.Count == 0);
+            Pages.Click(Pages.Get<Button>(page, "retryButton"));
+            run.Until(() => page.Rows.Count == 3 && page.Rows[0].CharacterId == aria);
         }
 
         [Fact]

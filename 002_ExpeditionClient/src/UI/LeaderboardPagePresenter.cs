@@ -31,6 +31,11 @@ namespace Expedition.Client.UI
         /// leave the old rows on screen instead of the loading message until new entries arrive.
         /// </summary>
         private bool hasEntries;
+        /// <summary>
+        /// Counts list loads so only the latest one updates the rankings, even when a row click has
+        /// since opened a newer request scope.
+        /// </summary>
+        private int listRequest;
 
         protected override void EnterPage()
         {
@@ -60,6 +65,7 @@ namespace Expedition.Client.UI
         protected override void LeavePage()
         {
             if (tooltip != null) tooltip.Hide(null);
+            listRequest++;
             if (page == null) return;
             page.ModeSelected -= SelectMode;
             page.CharacterSelected -= SelectCharacter;
@@ -82,13 +88,14 @@ namespace Expedition.Client.UI
             page.ClearInspector();
             if (!hasEntries) page.ShowListState(UiText.Get("leaderboard.loading", "Loading rankings...", null));
 
+            int request = ++listRequest;
             SceneRequestScope scope = flow.BeginRequestScope();
             ApiResult<LeaderboardResponse> result = null;
             yield return flow.Api.Get<LeaderboardResponse>("/leaderboards?mode=" + mode,
                 scope, (value) => result = value);
-            // A newer scope means a newer request has started, so this response is discarded
-            // without touching the view.
-            if (!scope.IsCurrent) yield break;
+            // A newer list load means this response is stale, so it is discarded without
+            // touching the view.
+            if (request != listRequest) yield break;
 
             if (result == null || !result.Succeeded || result.Value == null)
             {

@@ -146,7 +146,11 @@ namespace Expedition.Client.UI
                 return;
             }
 
-            LayoutElement element = node.GetComponent<LayoutElement>() ?? node.gameObject.AddComponent<LayoutElement>();
+            LayoutElement element = node.GetComponent<LayoutElement>();
+            if (element == null)
+            {
+                element = node.gameObject.AddComponent<LayoutElement>();
+            }
             element.preferredHeight = element.minHeight = element.maxHeight = height;
             element.flexibleHeight = 0f;
             element.maxWidth = float.MaxValue;

@@ -61,7 +61,7 @@ namespace Expedition.Client.UI
         /// </summary>
         protected override void LeavePage()
         {
-            requestInFlight = false;
+            websiteWaiting = requestInFlight = false;
             if (page == null)
             {
                 return;

@@ -280,7 +280,7 @@ public sealed class TalentTreeGraphic : MaskableGraphic
         SetVerticesDirty();
     }
     /// <summary>Every rendered choice among the assigned nodes.</summary>
-    private TalentChoiceView[] Choices => nodes.Where(node => node != null).Select(node => node.GetComponent<TalentChoiceView>()).Where(value => value != null).ToArray();
+    private TalentChoiceView[] Choices => nodes.Where(node => node != null).Select(node => node.GetComponent<TalentChoiceView>()).Where(value => value != null && value.Talent != null).ToArray();
     /// <summary>
     /// Maps a point in rect's local space into this graphic's local space by way of world space.
     /// </summary>

@@ -35,8 +35,8 @@ namespace Expedition.Client.UI
             // Nothing is drawn when the rect is no wider or taller than two strokes. Example: with
             // stroke 1, a rect 2 units wide gives an empty mesh.
             if (rect.width <= strokeWidth * 2 || rect.height <= strokeWidth * 2) return;
-            // The radius is capped at half the shorter side. inner is clamped at 0, so a stroke
-            // wider than the radius puts the inner points at the corner centres.
+            // The radius is capped at half the shorter side. inner is clamped at 0, and inner points
+            // are kept inside the rect inset by the stroke, so the band is always stroke thick.
             float radius = Mathf.Min(cornerRadius, rect.width * .5f, rect.height * .5f);
             float inner = Mathf.Max(0, radius - strokeWidth);
             // Corner centres in counter-clockwise order starting at top-right, matching the angle
@@ -63,7 +63,10 @@ namespace Expedition.Client.UI
                         Mathf.Sin(angle * Mathf.Deg2Rad));
                     vertex.position = templateCenters[corner] + direction * radius;
                     vertexHelper.AddVert(vertex);
-                    vertex.position = templateCenters[corner] + direction * inner;
+                    Vector2 innerPoint = templateCenters[corner] + direction * inner;
+                    vertex.position = new Vector2(
+                        Mathf.Clamp(innerPoint.x, rect.xMin + strokeWidth, rect.xMax - strokeWidth),
+                        Mathf.Clamp(innerPoint.y, rect.yMin + strokeWidth, rect.yMax - strokeWidth));
                     vertexHelper.AddVert(vertex);
                 }
             }

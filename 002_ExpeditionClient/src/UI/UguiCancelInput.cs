@@ -30,7 +30,7 @@ namespace Expedition.Client.UI
         public static void Bind(MonoBehaviour owner)
         {
             // Reuses an existing component so repeated binding never adds duplicates.
-            var input = owner.GetComponent<UguiCancelInput>() ?? owner.gameObject.AddComponent<UguiCancelInput>();
+            var input = owner.GetComponent<UguiCancelInput>(); if (input == null) input = owner.gameObject.AddComponent<UguiCancelInput>();
             input.owner = owner; input.handler = owner as ICancelHandler;
             input.Register(); input.BindAction();
         }

@@ -232,8 +232,8 @@ namespace Expedition.Client.UI
                 atlasFoundation.gameObject.SetActive(true);
                 atlasFoundation.texture = ClientContent.Load<Texture2D>(value.foundation);
                 // The art's edges are blended away.
-                AdventureRegionTerrainMask foundationMask = atlasFoundation.GetComponent<AdventureRegionTerrainMask>()
-                    ?? atlasFoundation.gameObject.AddComponent<AdventureRegionTerrainMask>();
+                AdventureRegionTerrainMask foundationMask = atlasFoundation.TryGetComponent(out AdventureRegionTerrainMask existingAdventureRegionTerrainMask)
+                    ? existingAdventureRegionTerrainMask : atlasFoundation.gameObject.AddComponent<AdventureRegionTerrainMask>();
                 foundationMask.Blend(new Vector4(0.055f, 0.055f, 0.015f, 0.015f));
 
                 // Everything painted for a generated continent is hidden; only the

@@ -186,7 +186,7 @@ namespace Expedition.Client.UI
                 bossMarker.rectTransform.sizeDelta = new Vector2(32f, 32f);
                 // Reuses an EventTrigger already on the button or adds one; entries are appended,
                 // not replaced.
-                EventTrigger trigger = bossButton.GetComponent<EventTrigger>() ?? bossButton.gameObject.AddComponent<EventTrigger>();
+                EventTrigger trigger = bossButton.TryGetComponent(out EventTrigger existingEventTrigger) ? existingEventTrigger : bossButton.gameObject.AddComponent<EventTrigger>();
                 BossTrigger(trigger, EventTriggerType.PointerEnter, data => FocusBossPreview(data as PointerEventData));
                 BossTrigger(trigger, EventTriggerType.PointerExit, data => EndBossPreview(data as PointerEventData));
                 // A selection caused by a pointer is ignored because PointerEnter has already
@@ -756,7 +756,7 @@ namespace Expedition.Client.UI
                     // The hit graphic only takes raycasts while the boss has details and the map
                     // is idle and fresh; the hit component is bound to the boss key and plot.
                     bossButton.targetGraphic.raycastTarget = boss?.HasEncounterDetails == true && !busy && !IsStale;
-                    AdventureMapZoneHit hit = bossButton.targetGraphic.GetComponent<AdventureMapZoneHit>() ?? bossButton.targetGraphic.gameObject.AddComponent<AdventureMapZoneHit>();
+                    AdventureMapZoneHit hit = bossButton.targetGraphic.TryGetComponent(out AdventureMapZoneHit existingAdventureMapZoneHit) ? existingAdventureMapZoneHit : bossButton.targetGraphic.gameObject.AddComponent<AdventureMapZoneHit>();
                     hit.Bind(presentation, DailyBossKey, plot);
                 }
                 RectTransform rect = (RectTransform)bossButton.transform;

@@ -668,8 +668,8 @@ namespace Expedition.Client.UI
                 bossBackdrop.raycastTarget = false;
                 bossBackdrop.material = ClientContent.Load<Material>(
                     "QuaveZo/MapPresentation/MapIllustration");
-                var mask = bossBackdrop.GetComponent<AdventureRegionTerrainMask>()
-                    ?? bossBackdrop.gameObject.AddComponent<AdventureRegionTerrainMask>();
+                var mask = bossBackdrop.TryGetComponent(out AdventureRegionTerrainMask existingAdventureRegionTerrainMask)
+                    ? existingAdventureRegionTerrainMask : bossBackdrop.gameObject.AddComponent<AdventureRegionTerrainMask>();
                 // Illustrated atlases get a narrower edge blend.
                 mask.Blend(presentation.illustrated_atlas
                     ? new Vector4(.035f, .035f, .035f, .035f)

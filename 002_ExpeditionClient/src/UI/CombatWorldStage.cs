@@ -52,7 +52,7 @@ namespace Expedition.Client.UI
         /// </summary>
         private void Awake()
         {
-            turnPortraits = GetComponent<CombatTurnPortraits>() ?? gameObject.AddComponent<CombatTurnPortraits>();
+            turnPortraits = TryGetComponent(out CombatTurnPortraits existingCombatTurnPortraits) ? existingCombatTurnPortraits : gameObject.AddComponent<CombatTurnPortraits>();
             turnPortraits.Configure(this, currentTurn);
         }
         /// <summary>
@@ -786,7 +786,7 @@ namespace Expedition.Client.UI
         private void PlayFeedback(CombatFeedbackCursor.Cue[] cues, ComicCombatFeedback.Actor[] previous)
         {
             if (!Application.isPlaying || !isActiveAndEnabled) return;
-            if (feedback == null) feedback = GetComponent<ComicCombatFeedback>() ?? gameObject.AddComponent<ComicCombatFeedback>();
+            if (feedback == null) feedback = TryGetComponent(out ComicCombatFeedback existingComicCombatFeedback) ? existingComicCombatFeedback : gameObject.AddComponent<ComicCombatFeedback>();
             feedback.Enqueue(cues, CaptureActors(), previous, actorsHost, labelFont);
         }
 

@@ -2008,7 +2008,7 @@ public sealed class ComicCombatFeedback: MonoBehaviour
     {
         if (audioPlayer == null)
         {
-            audioPlayer = GetComponent<FantasyAudioPlayer>() ??
+            audioPlayer = TryGetComponent(out FantasyAudioPlayer existingFantasyAudioPlayer) ? existingFantasyAudioPlayer :
                 gameObject.AddComponent<FantasyAudioPlayer>();
             audioPlayer.GetComponent<NativeAudioChannel>().BaseVolume = .72f;
         }

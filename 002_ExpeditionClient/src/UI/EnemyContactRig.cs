@@ -20,7 +20,7 @@ namespace Expedition.Client.UI {
 		private Texture source; private bool configured;
 		public static EnemyContactRig Bind(RectTransform model, Texture texture) {
 			// Reuses an existing rig so repeated binds never add a second component.
-			EnemyContactRig rig = model.GetComponent<EnemyContactRig>() ?? model.gameObject.AddComponent<EnemyContactRig>();
+			EnemyContactRig rig = model.TryGetComponent(out EnemyContactRig existingEnemyContactRig) ? existingEnemyContactRig : model.gameObject.AddComponent<EnemyContactRig>();
 			if (rig.skeleton == null) rig.Create(model);
 			if (!rig.configured || rig.source != texture) { rig.source = texture;
 				var profile = CombatPortraits.RigProfile(texture);

@@ -44,7 +44,7 @@ namespace Expedition.Client.UI
         {
             // Does nothing for inactive owners or outside play mode.
             if (owner == null || !owner.isActiveAndEnabled || !Application.isPlaying) return;
-            (owner.GetComponent<FantasyAudioPlayer>() ?? owner.gameObject.AddComponent<FantasyAudioPlayer>()).PlayCue(cue, actionId);
+            (owner.TryGetComponent(out FantasyAudioPlayer existingFantasyAudioPlayer) ? existingFantasyAudioPlayer : owner.gameObject.AddComponent<FantasyAudioPlayer>()).PlayCue(cue, actionId);
         }
         public void PlayCue(string cue, string actionId = null, bool contact = false)
         {

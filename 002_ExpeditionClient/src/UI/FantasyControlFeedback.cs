@@ -46,7 +46,7 @@ namespace Expedition.Client.UI
         public static void Install(Button target, RectTransform decoration)
         {
             if (target == null || !Application.isPlaying) return;
-            FantasyControlFeedback feedback = target.GetComponent<FantasyControlFeedback>() ?? target.gameObject.AddComponent<FantasyControlFeedback>();
+            FantasyControlFeedback feedback = target.TryGetComponent(out FantasyControlFeedback existingFantasyControlFeedback) ? existingFantasyControlFeedback : target.gameObject.AddComponent<FantasyControlFeedback>();
             feedback.button = target;
             if (decoration != null && feedback.frame != decoration)
             {

@@ -238,8 +238,8 @@ namespace Expedition.Client.UI
             // Reusing an existing relay keeps a single relay on the button across repeated results
             // renders.
             if (returnButton != null)
-                (returnButton.GetComponent<ResultsLootSelectionRelay>()
-                    ?? returnButton.gameObject.AddComponent<ResultsLootSelectionRelay>())
+                (returnButton.TryGetComponent(out ResultsLootSelectionRelay existingResultsLootSelectionRelay)
+                    ? existingResultsLootSelectionRelay : returnButton.gameObject.AddComponent<ResultsLootSelectionRelay>())
                     .Configure(returnButton, SelectRewardReturn);
             return true;
         }
@@ -296,7 +296,7 @@ namespace Expedition.Client.UI
                     // Clickable only when a comparison view exists, the item id is positive and
                     // input is not blocked. SetRewardInputBlocked applies the same rule later.
                     card.Button.interactable = available && items[index].id > 0 && !rewardInputBlocked;
-                    (card.Button.GetComponent<ForayRewardItemRelay>() ?? card.Button.gameObject.AddComponent<ForayRewardItemRelay>()).Configure(this, card);
+                    (card.Button.TryGetComponent(out ForayRewardItemRelay existingForayRewardItemRelay) ? existingForayRewardItemRelay : card.Button.gameObject.AddComponent<ForayRewardItemRelay>()).Configure(this, card);
                 }
                 if (!reusable) rewardCards.Add(card);
             }
@@ -1093,7 +1093,7 @@ namespace Expedition.Client.UI
             float enemy = LayoutUtility.GetPreferredHeight((RectTransform)enemiesSize.transform);
             float cost = battlefieldLayout.padding.vertical + (battlefieldLayout.Vertical
                 ? party + enemy + battlefieldLayout.spacing : Mathf.Max(party, enemy));
-            var element = battlefieldLayout.GetComponent<LayoutElement>() ??
+            var element = battlefieldLayout.TryGetComponent(out LayoutElement existingLayoutElement) ? existingLayoutElement :
                 battlefieldLayout.gameObject.AddComponent<LayoutElement>();
             element.minHeight = 0f; element.preferredHeight = cost; element.flexibleHeight = 0f;
             element.maxHeight = float.MaxValue;

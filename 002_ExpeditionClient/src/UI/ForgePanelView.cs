@@ -274,7 +274,7 @@ namespace Expedition.Client.UI
             // The footer height is pinned to the measured value. When docked, ignoreLayout keeps
             // any layout group on the detail panel from moving it; in compact mode it takes part
             // in the content layout.
-            LayoutElement footerLayout = panel.GetComponent<LayoutElement>() ?? panel.gameObject.AddComponent<LayoutElement>();
+            LayoutElement footerLayout = panel.TryGetComponent(out LayoutElement existingLayoutElement) ? existingLayoutElement : panel.gameObject.AddComponent<LayoutElement>();
             footerLayout.ignoreLayout = !compact;
             footerLayout.minHeight = footerLayout.preferredHeight = footerLayout.maxHeight = required;
             footerLayout.flexibleHeight = 0f;
@@ -326,7 +326,7 @@ namespace Expedition.Client.UI
             // An inactive caption is skipped and keeps its previous sizes. FooterHeight likewise
             // counts only active children, so the two stay consistent.
             if (text == null || !text.gameObject.activeSelf) return;
-            LayoutElement caption = text.GetComponent<LayoutElement>() ?? text.gameObject.AddComponent<LayoutElement>();
+            LayoutElement caption = text.TryGetComponent(out LayoutElement existingLayoutElement) ? existingLayoutElement : text.gameObject.AddComponent<LayoutElement>();
             // Setting min, preferred and max to one value fixes the caption height against
             // layout-group stretching.
             caption.minHeight = caption.preferredHeight = caption.maxHeight = CaptionHeight(text, width, minimum);
@@ -376,7 +376,7 @@ namespace Expedition.Client.UI
                 .Where(item => item != null && item.id > 0).GroupBy(item => item.id).Select(group => group.First()))
             {
                 ItemCardView card = Instantiate(itemPrefab, itemContent);
-                LayoutElement cardSize = card.GetComponent<LayoutElement>() ?? card.gameObject.AddComponent<LayoutElement>();
+                LayoutElement cardSize = card.TryGetComponent(out LayoutElement existingLayoutElement) ? existingLayoutElement : card.gameObject.AddComponent<LayoutElement>();
                 // Every card has a fixed height of 112 and does not flex.
                 cardSize.minHeight = cardSize.preferredHeight = 112f;
                 cardSize.flexibleHeight = 0f;

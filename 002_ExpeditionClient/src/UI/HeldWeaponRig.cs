@@ -140,7 +140,7 @@ namespace Expedition.Client.UI
         public static HeldWeaponRig Bind (UnityEngine.UI.RawImage portrait, string classKey, string key, string rarity, bool animateSwap = false)
         {
             // Reuses the existing rig, so rebinding never stacks components.
-            var rig = portrait.GetComponent<HeldWeaponRig> () ?? portrait.gameObject.AddComponent<HeldWeaponRig> ();
+            var rig = portrait.TryGetComponent (out HeldWeaponRig existingHeldWeaponRig) ? existingHeldWeaponRig : portrait.gameObject.AddComponent<HeldWeaponRig> ();
             rig.body = portrait;
             bool behind = rig.WeaponKey != key || rig.Rarity != rarity || rig.ClassKey != classKey;
             // Plays the flourish only when replacing an earlier weapon, so a first bind appears

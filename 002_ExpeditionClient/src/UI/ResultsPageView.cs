@@ -127,7 +127,7 @@ namespace Expedition.Client.UI
             {
                 // Reuses an existing relay rather than adding a second, so selecting the return
                 // button calls SelectReturn once.
-                ResultsLootSelectionRelay relay = returnButton.GetComponent<ResultsLootSelectionRelay>() ?? returnButton.gameObject.AddComponent<ResultsLootSelectionRelay>();
+                ResultsLootSelectionRelay relay = returnButton.TryGetComponent(out ResultsLootSelectionRelay existingResultsLootSelectionRelay) ? existingResultsLootSelectionRelay : returnButton.gameObject.AddComponent<ResultsLootSelectionRelay>();
                 relay.Configure(returnButton, SelectReturn);
             }
             if (lootCount == null || lootCount.enableAutoSizing) return;

@@ -461,8 +461,7 @@ namespace Expedition.Client.UI
         }
 
         /// <summary>
-        /// PlaceFigures stacks rows 24 apart using a literal, so changing this value alone will not
-        /// change the spacing.
+        /// PlaceFigures stacks the equipment rows this far apart.
         /// </summary>
         private const float EquipmentRowHeight = 24f;
 
@@ -750,9 +749,9 @@ namespace Expedition.Client.UI
                 // them.
                 for (int index = 0; index < figure.EquipmentRowCount; index++)
                     ((RectTransform)figure.EquipmentRows[index].Button.transform).anchoredPosition
-                        = new Vector2(0f, -nameRow - 3f - index * 24f);
+                        = new Vector2(0f, -nameRow - 3f - index * EquipmentRowHeight);
                 ((RectTransform)figure.Model.parent).offsetMax
-                    = new Vector2(0f, -nameRow - 8f - figure.EquipmentRowCount * 24f);
+                    = new Vector2(0f, -nameRow - 8f - figure.EquipmentRowCount * EquipmentRowHeight);
                 Texture texture = figure.Art.texture;
                 var fit = figure.Model.GetComponent<AspectRatioFitter>();
                 // Keeps the illustration's aspect ratio matched to its current texture.

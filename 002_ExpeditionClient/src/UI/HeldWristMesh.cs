@@ -127,7 +127,7 @@ namespace Expedition.Client.UI
             Vector2 wrist = joints[hand].wrist;
             // The wrist is normalised by the art size, then mapped into the caller's rect, so the
             // socket lands where the art is actually drawn.
-            return Rect.NormalizedToPoint(rect, new Vector2(wrist.x / 640f, wrist.y / 1024f));
+            return Rect.NormalizedToPoint(rect, new Vector2(wrist.x / ArtWidth, wrist.y / ArtHeight));
         }
 
         public void BindHand(int hand, Vector2 grip, Vector2 wrist, bool separateGlove = false)

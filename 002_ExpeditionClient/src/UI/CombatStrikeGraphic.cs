@@ -916,7 +916,7 @@ public sealed class CombatStrikeGraphic : MaskableGraphic
         Vector2 direction = Direction(angle);
         Vector2 axisX = direction * halfSize.x;
         Vector2 axisY = Vector2.Perpendicular(direction) * halfSize.y;
-        Color tint = ink ?? (Color)Color.white;
+        Color tint = ink ?? Color.white;
         tint.a *= alpha;
         const float rows = 3f;
         float u = 1f / columns;

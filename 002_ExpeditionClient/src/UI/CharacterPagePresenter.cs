@@ -191,8 +191,8 @@ namespace Expedition.Client.UI
                             : () => StartCoroutine(SaveBuild()));
                     yield break;
                 }
-                // Read before the finally block runs, while the pending request is still set; it
-                // becomes part of the confirmation key together with the character id.
+                // Read before Render, whose DraftChanged clears the pending request; it becomes
+                // part of the confirmation key together with the character id.
                 string savedRequestId = pendingBuildRequest.request_id;
                 page.AbilityBook.Render(result.Value.book);
                 page.AbilityBook.ShowRequest(null, false, null);

@@ -163,6 +163,14 @@ namespace Expedition.Client.Tests
             AdventurePageView map = OpenMap(run);
             Assert.Equal(new[] { "whispering_woods", "ember_crags", "cinder_barrows", "frostpeak_pass", "glacier_hollow" }, map.Nodes.Select(node => node.ZoneKey));
             Assert.StartsWith("Whispering Woods\n<size=12>1–5 · Active", map.Nodes[0].Caption);
+            // An illustrated atlas hides the generated continent; the generated map comes back whole.
+            AdventureContinentView continent = Pages.Get<AdventureWorldMapView>(map, "worldMap").Continent;
+            AdventureMapPresentationData generated = continent.Composition;
+            continent.Render(With(JsonUtility.FromJson<AdventureMapPresentationData>(JsonUtility.ToJson(generated)), atlas => atlas.illustrated_atlas = true), true);
+            continent.Render(generated, true);
+            Assert.Equal(2, continent.GetComponentsInChildren<AdventureContinentGraphic>().Length);
+            Assert.Single(continent.GetComponentsInChildren<AdventureTerrainWaterGraphic>());
+            Assert.Equal(generated.regions.Length, continent.GetComponentsInChildren<AdventureTerritoryGraphic>().Length);
             Pages.Click(map.BossButton);
             Pages.Click(map.HoverShopButton);
             run.Until(() => run.At(GameRoute.Shop));

@@ -267,6 +267,10 @@ namespace Expedition.Client.UI
                 ground = Layer<AdventureContinentGraphic>("ConnectedTerrain");
                 water = Layer<AdventureTerrainWaterGraphic>("ScenicRivers");
             }
+            // An atlas render hid these layers; the generated continent shows them again.
+            coast.gameObject.SetActive(true);
+            ground.gameObject.SetActive(true);
+            water.gameObject.SetActive(true);
 
             // One outline is computed and shared by the coast and ground so both trace the same
             // shape.
@@ -288,6 +292,7 @@ namespace Expedition.Client.UI
             }
             transitions.Clear();
             regionalTransitions.Clear();
+            atlasOwners.Clear();
 
             // Missing trails become an empty array and a missing palette a default one, so the
             // code below reads them without null checks.
@@ -738,6 +743,7 @@ namespace Expedition.Client.UI
                     graphic.transform.SetParent(territoryRoot, false);
                     territories[region.zone_key] = graphic;
                 }
+                graphic.gameObject.SetActive(true);
                 graphic.Render(value, region, glow: false);
             }
             // Keys are copied to a list first because removing entries while enumerating the
